@@ -1,0 +1,17 @@
+using System;
+using System.Web;
+using System.Runtime.Serialization.Formatters.Binary;
+using pglConstante = RepGestionSQL.SocketServeur.Constante;
+
+namespace RepGestionBase
+{
+    public class RepEnv
+    {
+        public string Domain;
+        public Int32 SecuredPort;
+        /// <summary>
+        /// Defaults to empty rather than null; Domain is null until set.
+        /// </summary>
+        public string NoReplicateur="";
+    }
+}
