@@ -1,0 +1,1 @@
+CREATE TABLE operations (flag INTEGER NOT NULL);
