@@ -17,6 +17,16 @@ namespace TemplateObjet
             return new Step(step);
         }
 
+        public void Warning(string message)
+        {
+            Console.Error.WriteLine("WARNING: " + message);
+        }
+
+        public void Warning(Exception ex, string format, params object[] args)
+        {
+            Warning(string.Format(format, args) + " : " + ex.Message);
+        }
+
         class Step : IDisposable
         {
             readonly string Name;

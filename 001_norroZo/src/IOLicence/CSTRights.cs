@@ -1,0 +1,9 @@
+namespace IOLicence
+{
+	/// <summary>
+	/// Droits d'un profil, tels qu'enregistrés (nombres)
+	/// </summary>
+	public enum CSTRights
+	{
+	}
+}
