@@ -36,18 +36,18 @@ namespace RepGestionBase
         /// </summary>
         public async Task SqlForEachAsync(string sql, Func<SQLRow, Task> callback, List<object> args)
         {
-            Func<object, bool> isList = arg => arg is IEnumerable && !(arg is string);
+            static bool IsList(object arg) => arg is IEnumerable && !(arg is string);
             string text = Regex.Replace(sql, @"\{(\d+)\}", m =>
             {
                 int n = int.Parse(m.Groups[1].Value);
-                return isList(args[n]) ? "(SELECT unnest($" + (n + 1) + "))" : "$" + (n + 1);
+                return IsList(args[n]) ? "(SELECT unnest($" + (n + 1) + "))" : "$" + (n + 1);
             });
 
             await using var connection = new NpgsqlConnection(Daemon.ConnectionString);
             await connection.OpenAsync().ConfigureAwait(false);
             await using var command = new NpgsqlCommand(text, connection);
             foreach (object arg in args)
-                command.Parameters.Add(new NpgsqlParameter() { Value = isList(arg) ? ((IEnumerable)arg).Cast<object>().Select(item => item.ToString()).ToArray() : arg });
+                command.Parameters.Add(new NpgsqlParameter() { Value = IsList(arg) ? ((IEnumerable)arg).Cast<object>().Select(item => item.ToString()).ToArray() : arg });
 
             await using var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
             var row = new SQLRow(reader);
