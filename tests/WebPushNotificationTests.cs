@@ -108,6 +108,8 @@ namespace Backend.Tests
         {
             ulong[] expected = { Store("exact", apps: "app1"), Store("first", apps: "app1,b"), Store("last", apps: "a,app1"), Store("middle", apps: "a,app1,b") };
             Store("other", apps: "app2");
+            Store("suffix", apps: "xapp1,b");
+            Store("prefix", apps: "a,app1x");
             Store("unsubscribed", subscription: "");
             var n = new WebPushNotification("app1", "Bonjour {0}", new object[] { "Marie" }).Renotify();
 

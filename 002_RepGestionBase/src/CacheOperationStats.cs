@@ -25,7 +25,7 @@ namespace RepGestionBase
 
                     // The bitwise AND counts a job as failed when the OPFLAG_WITHERROR bit is set,
                     // whatever other bits its flag holds.
-                    RepGestionSQL.SQLDirectReader reader = new RepGestionSQL.SQLDirectReader(SqlConnection, "SELECT COUNT(*), SUM(CASE WHEN (flag&" + ((int)RepCommon.OperationFlag.OPFLAG_WITHERROR).ToString() + ") <> 0 THEN 1 ELSE 0 END) FROM operations");
+                    RepGestionSQL.SQLDirectReader reader = new RepGestionSQL.SQLDirectReader(SqlConnection, "SELECT COUNT(*), COALESCE(SUM(CASE WHEN (flag&" + ((int)RepCommon.OperationFlag.OPFLAG_WITHERROR).ToString() + ") <> 0 THEN 1 ELSE 0 END), 0) FROM operations");
                     reader.DatasTraitment += delegate (RepGestionSQL.SQLDirectReader Reader, RepGestionSQL.SQLReaderResult SqlDataResult)
                     {
                         while (SqlDataResult.DataReader.Read())

@@ -419,8 +419,8 @@ namespace norroZo.Core
 						// apps_id is a comma list; the four patterns cover an exact value, first,
 						// last and middle positions, e.g. "a,b,c" matches "b" by the last one.
 						sql.Append(" OR apps_id ILIKE {" + args.Count.ToString() + "}");
-						sql.Append(" OR apps_id ILIKE '%' || {" + args.Count.ToString() + "} || ',%'");
-						sql.Append(" OR apps_id ILIKE '%,' || {" + args.Count.ToString() + "} || '%'");
+						sql.Append(" OR apps_id ILIKE {" + args.Count.ToString() + "} || ',%'");
+						sql.Append(" OR apps_id ILIKE '%,' || {" + args.Count.ToString() + "}");
 						sql.Append(" OR apps_id ILIKE '%,' || {" + args.Count.ToString() + "} || ',%'");
 						args.Add(appid);
 					}
