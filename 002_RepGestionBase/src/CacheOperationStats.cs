@@ -1,8 +1,3 @@
-using System.Collections.Concurrent;
-using System.Security.Cryptography;
-using System.Drawing;
-using System.Drawing.Imaging;
-
 namespace RepGestionBase
 {
     /// <summary>

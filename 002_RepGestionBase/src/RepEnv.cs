@@ -1,7 +1,4 @@
 using System;
-using System.Web;
-using System.Runtime.Serialization.Formatters.Binary;
-using pglConstante = RepGestionSQL.SocketServeur.Constante;
 
 namespace RepGestionBase
 {

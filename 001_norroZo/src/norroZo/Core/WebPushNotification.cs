@@ -1,9 +1,6 @@
 using Newtonsoft.Json;
-using norroZo.Core;
-using RepCommon;
 using RepGestionBase;
 using System;
-using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using TemplateObjet.API;
