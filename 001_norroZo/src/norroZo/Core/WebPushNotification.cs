@@ -477,16 +477,15 @@ namespace norroZo.Core
 									}
 
 								// Encodage du contenu
-								string jdata;
 								// Nulls are left out so unset fields such as tag or actions are
 								// absent rather than null in the payload.
-								jdata = JsonConvert.SerializeObject(new CompatibilityIosPushMessage<NotificationObject>(notification), Formatting.Indented, new JsonSerializerSettings()
+								string jdata = JsonConvert.SerializeObject(new CompatibilityIosPushMessage<NotificationObject>(notification), Formatting.Indented, new JsonSerializerSettings()
 								{
 									NullValueHandling = NullValueHandling.Ignore
 								});
 
 								// Envoi async asynchrone
-								await c.SendNotificationAsync(JsonConvert.DeserializeObject<PushSubscription>(push_subscription), jdata, v, default(System.Threading.CancellationToken)).ConfigureAwait(false);
+								await c.SendNotificationAsync(JsonConvert.DeserializeObject<PushSubscription>(push_subscription), jdata, v).ConfigureAwait(false);
 
 								// appAccess is a plain list; adding to it assumes SqlForEachAsync
 								// runs the callbacks one after another.
